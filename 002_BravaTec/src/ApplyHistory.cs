@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Timers;
 using System.IO;
-using MeldeRiaConfiguration;
+using MAOtoConfiguration;
 using EvreZa;
 using PelteVik;
 using System.Text.RegularExpressions;

@@ -1,5 +1,5 @@
 using System;
-using MeldeRiaConfiguration;
+using MAOtoConfiguration;
 
 namespace BravaTec
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
-using MeldeRiaConfiguration;
+using MAOtoConfiguration;
 using EvreZa;
 
 namespace BravaTec

@@ -4,7 +4,7 @@ using System.Collections;
 using System.IO;
 using System.Threading;
 using System.Timers;
-using MeldeRiaConfiguration;
+using MAOtoConfiguration;
 using EvreZa;
 using PelteVik;
 

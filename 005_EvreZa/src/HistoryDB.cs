@@ -91,8 +91,8 @@ namespace EvreZa
 				while (reader.Read()) {
 					History history = new History();
 					history.date = (DateTime)reader["date"];
-					history.filename = (string)reader["filename"];
-					history.oldfilename = (string)reader["oldfilename"];
+					history.filename = SqliteDB.unFormatData((string)reader["filename"]);
+					history.oldfilename = SqliteDB.unFormatData((string)reader["oldfilename"]);
 					history.changetype = (string)reader["changetype"];
 					history.id_configuration = (string)reader["id_configuration"];
 					history.filetype = Convert.ToInt32(reader["filetype"]);

@@ -306,12 +306,12 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)+@"\MAO
 						// The direct string casts assume text columns without NULL values; a NULL
 						// raises an exception, which ends the load.
 						configuration.id = (string) reader["id"];
-						configuration.name = (string) reader["name"];
-						configuration.folder_to_copy = (string) reader["folder_to_copy"];
-						configuration.folder_to_save = (string) reader["folder_to_save"];
-						configuration.extensions_to_save = (string) reader["extensions_to_save"];
-						configuration.extensions_to_ignore = (string) reader["extensions_to_ignore"];
-						configuration.volume_name = (string) reader["volume_name"];
+						configuration.name = SqliteDB.unFormatData((string) reader["name"]);
+						configuration.folder_to_copy = SqliteDB.unFormatData((string) reader["folder_to_copy"]);
+						configuration.folder_to_save = SqliteDB.unFormatData((string) reader["folder_to_save"]);
+						configuration.extensions_to_save = SqliteDB.unFormatData((string) reader["extensions_to_save"]);
+						configuration.extensions_to_ignore = SqliteDB.unFormatData((string) reader["extensions_to_ignore"]);
+						configuration.volume_name = SqliteDB.unFormatData((string) reader["volume_name"]);
 						configuration.max_size = Convert.ToInt32(reader["max_size"]);
 						configuration.status = Convert.ToInt32(reader["status"]);
 						configuration.recursif = Convert.ToInt32(reader["recursif"]);
