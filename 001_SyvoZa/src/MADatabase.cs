@@ -39,7 +39,7 @@ namespace SyvoZa
 				}
 				
 			}
-			catch (Exception e) { Debug.WriteLine(this.ToString()+":"+e.Message); }
+			catch (Exception e) { _isCreated = false; Debug.WriteLine(this.ToString()+":"+e.Message); }
 		}
 
 		public bool isCreated() { return  _isCreated ; }
@@ -49,7 +49,7 @@ namespace SyvoZa
 		public void deleteDB()
 		{
 			try	{ File.Delete (databaseFile); }
-			catch (Exception) { }
+			catch (Exception e) { error += e.Message; }
 		}
 		/// <summary>
 		/// Returns the stored error once and clears it, so a second call gets an empty string.

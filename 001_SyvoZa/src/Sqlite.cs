@@ -239,14 +239,14 @@ namespace SyvoZa
 
 		public static string formatData(string s)
 		{
-			// Single quotes become £ so they cannot end a SQL string literal; unFormatData turns £
-			// back into a quote but leaves the escaped double quotes as they are.
-			return  s.Replace ("\"", "\\\"").Replace ("'", "£");
+			// Single quotes are doubled, SQL's own escape in a string literal, so the text is
+			// stored as it is and unFormatData has nothing to undo.
+			return  s.Replace ("'", "''");
 		}
 	
 		public static string unFormatData(string s)
 		{
-			return s.Replace ("£", "'");
+			return s;
 		}
 
 		/// <summary>

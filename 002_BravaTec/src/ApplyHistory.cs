@@ -29,7 +29,7 @@ namespace BravaTec
         private Hashtable lastDirectories;
 
         private Regex regex_drive = new Regex("^.+:");
-        private Regex regex_splash = new Regex("\\+");
+        private Regex regex_splash = new Regex(@"\\+");
 
         public static int call = 0;
 
@@ -46,11 +46,14 @@ namespace BravaTec
             this._configuration = configuration;
             this.eligible = new Eligible(configuration);
             call++;
-            if (ApplyHistory.applyHistory.ContainsKey(_configuration.id))
+            lock (ApplyHistory.applyHistory)
             {
-                ApplyHistory.applyHistory.Remove(_configuration.id);
+                if (ApplyHistory.applyHistory.ContainsKey(_configuration.id))
+                {
+                    ApplyHistory.applyHistory.Remove(_configuration.id);
+                }
+                ApplyHistory.applyHistory.Add(configuration.id, this);
             }
-            ApplyHistory.applyHistory.Add(configuration.id, this);
         }
 
         protected virtual void OnInfoWatcher(InfoWatcher e)

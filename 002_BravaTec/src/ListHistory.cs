@@ -27,7 +27,7 @@ namespace BravaTec
 
         public ListHistory(Configuration configuration)
         {
-            lock (this)
+            lock (ListHistory.listHistory)
             {
                 call++;
                 this._configuration = configuration;

@@ -210,7 +210,7 @@ namespace BravaTec
                 watcher.EnableRaisingEvents = false;
                 watcher.Changed -= new FileSystemEventHandler(OnChanged);
                 watcher.Created -= new FileSystemEventHandler(OnChanged);
-                watcher.Deleted -= new FileSystemEventHandler(OnChanged);
+                watcher.Deleted -= new FileSystemEventHandler(OnDeleted);
                 watcher.Renamed -= new RenamedEventHandler(OnRenamed);
 
                 //Stop Lists

@@ -176,8 +176,8 @@ namespace PelteVik
         }
 
         /// <summary>
-        /// Sends rows in multi-row inserts of at most 300. Returns the last batch's result only,
-        /// and earlier batches remain if a later one fails. An empty list returns false.
+        /// Sends rows in multi-row inserts of at most 300. Returns true only when every batch is
+        /// written, and earlier batches remain if a later one fails. An empty list returns false.
         /// </summary>
         public Boolean add(List<Eventlog> listEventlog)
         {
@@ -188,6 +188,7 @@ namespace PelteVik
                 String sqlInsert = "";
                 // A regular expression to remove last caracter (",")
                 Regex regex = new Regex(",$");
+                ret = listEventlog.Count > 0;
                 foreach (Eventlog e in listEventlog)
                 {
                     if (count == 0)
@@ -216,7 +217,7 @@ namespace PelteVik
                         sqlInsert = regex.Replace(sqlInsert, "");
 
                         sqliteDB.connect(databaseFile);
-                        ret = sqliteDB.insert(sqlInsert, count);
+                        ret = sqliteDB.insert(sqlInsert, count) && ret;
                         sqliteDB.close();
                         count = 0;
                     }
@@ -227,13 +228,14 @@ namespace PelteVik
                     sqlInsert = regex.Replace(sqlInsert, "");
 
                     sqliteDB.connect(databaseFile);
-                    ret = sqliteDB.insert(sqlInsert, count);
+                    ret = sqliteDB.insert(sqlInsert, count) && ret;
                     sqliteDB.close();
                 }
 
             }
             catch (Exception e)
             {
+                ret = false;
                 error += e.Message;
                 Debug.WriteLine(this.ToString() + ":" + e.Message);
             }
@@ -249,7 +251,7 @@ namespace PelteVik
 
                 String sdate = String.Format("{0:s}", eventlog.date).Replace('T', ' ');
                 sqliteDB.connect(databaseFile);
-                // setLastID may close the connection opened just above on its first call.
+                // setLastID's close does not end this insert: SqliteDB opens a connection per request.
                 setLastID();
                 ret = sqliteDB.insert("insert into eventlog (id,date,file,action,error,id_configuration,type) Values ("
                         + lastId + ",'"

@@ -178,9 +178,9 @@ namespace PelteVik
         }
 
         /// <summary>
-        /// Inserts in multi-row statements of up to 300 rows each. The result is that of the last
-        /// batch only, and batches already sent stay written if a later one fails. An empty list
-        /// sends nothing and returns false.
+        /// Inserts in multi-row statements of up to 300 rows each. The result is true only when
+        /// every batch is written, and batches already sent stay written if a later one fails. An
+        /// empty list sends nothing and returns false.
         /// </summary>
         public Boolean add(List<Statistic> listStatistic)
         {
@@ -191,6 +191,7 @@ namespace PelteVik
                 String sqlInsert = "";
                 // A regular expression to remove last caracter (",")
                 Regex regex = new Regex(",$");
+                ret = listStatistic.Count > 0;
                 foreach (Statistic e in listStatistic)
                 {
                     if (count == 0)
@@ -224,7 +225,7 @@ namespace PelteVik
 
                         // Each batch opens and closes its own connection.
                         sqliteDB.connect(databaseFile);
-                        ret = sqliteDB.insert(sqlInsert, count);
+                        ret = sqliteDB.insert(sqlInsert, count) && ret;
                         sqliteDB.close();
                         count = 0;
                     }
@@ -235,13 +236,14 @@ namespace PelteVik
                     sqlInsert = regex.Replace(sqlInsert, "");
 
                     sqliteDB.connect(databaseFile);
-                    ret = sqliteDB.insert(sqlInsert, count);
+                    ret = sqliteDB.insert(sqlInsert, count) && ret;
                     sqliteDB.close();
                 }
 
             }
             catch (Exception e)
             {
+                ret = false;
                 error += e.Message;
                 Debug.WriteLine(this.ToString() + ":" + e.Message);
             }

@@ -163,6 +163,7 @@ namespace EvreZa
 				int j = 0;
 				string query = "";
 				Regex end = new Regex(",$");
+				ret = listHistory.Count > 0;
 				if (lastId == -1) {
 					setLastID();
 				}
@@ -188,7 +189,7 @@ namespace EvreZa
 					if (j==500) {
 						query = end.Replace(query,"");
 						this.sqliteDB.connect(databaseFile);
-						ret = this.sqliteDB.insert(query,j);
+						ret = this.sqliteDB.insert(query,j) && ret;
 						this.sqliteDB.close();
 						j = 0;
 					}
@@ -197,12 +198,13 @@ namespace EvreZa
 				if (j !=0) {
 					query = end.Replace(query,"");
 					this.sqliteDB.connect(databaseFile);
-					ret = this.sqliteDB.insert(query,j);
+					ret = this.sqliteDB.insert(query,j) && ret;
 					this.sqliteDB.close();
 				}
 
 			} 
 			catch (Exception e) {
+				ret = false;
 				error += e.Message;
 				Debug.WriteLine (this.ToString() + ":" + e.Message);
 			}
@@ -262,7 +264,8 @@ namespace EvreZa
 			bool ret = false;
 			try {
 				this.sqliteDB.connect(databaseFile);
-				this.sqliteDB.execute("VACUUM");
+				// VACUUM changes no row, so success is a count of 0.
+				ret = this.sqliteDB.execute("VACUUM", 0);
 				this.sqliteDB.close();
 			}
 			catch (Exception e) {

@@ -29,17 +29,17 @@ namespace MAsetup
 
         private static void killProcess(string processName)
         {
-            try
+            // A failure is reported and the loop goes on, so every other process is still ended.
+            foreach (var process in System.Diagnostics.Process.GetProcessesByName(processName))
             {
-                // Any failure stops the loop, so processes after the failing one are left running.
-                foreach (var process in System.Diagnostics.Process.GetProcessesByName(processName))
+                try
                 {
                     process.Kill();
                 }
-            }
-            catch(Exception e)
-            {
-                Console.WriteLine("Error Kill " + e.Message);
+                catch(Exception e)
+                {
+                    Console.WriteLine("Error Kill " + e.Message);
+                }
             }
         }
 

@@ -72,6 +72,11 @@ namespace System.Management
             }, null, interval, interval);
         }
 
+        public void Stop()
+        {
+            if (timer != null) timer.Dispose();
+        }
+
         private static HashSet<string> instances(string folder)
         {
             if (!Directory.Exists(folder)) return new HashSet<string>();

@@ -46,7 +46,7 @@ namespace MAOtoCopy.Tests
             ConfigurationDB db = new ConfigurationDB();
             Configuration c = Helpers.configuration(@"C:\Users\O'Brien\Documents", @"E:\O'Brien");
             c.id = "";
-            c.name = "l'été";
+            c.name = "l'été \"£\"";
             c.extensions_to_ignore = "*.tmp";
             Assert.True(db.setConfiguration(c));
             string id = c.id;
@@ -59,6 +59,7 @@ namespace MAOtoCopy.Tests
             Assert.True(loaded.CompareTo(c));
 
             Assert.True(db.delConfiguration(c));
+            Assert.Equal("", db.getLastErrors());
             Assert.False(new ConfigurationDB().getConfigurations().ContainsKey(id));
         }
 

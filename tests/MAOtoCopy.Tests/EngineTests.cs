@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using BravaTec;
 using EvreZa;
 using MAOtoConfiguration;
@@ -21,6 +23,12 @@ namespace MAOtoCopy.Tests
             Assert.True(dirToCopy.createID());
             Assert.True(dirToCopy.exist());
             Assert.Equal(c.folder_to_copy, dirToCopy.findPath());
+
+            // The copy folder found on another drive: deleteID removes the marker there.
+            c.folder_to_copy = "E:" + c.folder_to_copy;
+            Assert.NotNull(dirToCopy.findPath());
+            Assert.True(dirToCopy.deleteID());
+            Assert.Null(dirToCopy.findPath());
         }
 
         [Fact]
@@ -76,7 +84,7 @@ namespace MAOtoCopy.Tests
             c.extensions_to_ignore = "*.tmp";
             new DirToCopy(c).createID();
             List<History> rows = new List<History>();
-            foreach (string name in new[] { "a.txt", "b.tmp" })
+            foreach (string name in new[] { "a+b.txt", "b.tmp" })
             {
                 File.WriteAllText(Path.Combine(watched, name), name);
                 History h = Helpers.history("copy", Path.Combine(watched, name), FileType.FILE);
@@ -90,7 +98,7 @@ namespace MAOtoCopy.Tests
             applyHistory.Start();
             Assert.True(Helpers.waitFor(() => !applyHistory.isStarted()));
 
-            Assert.Equal("a.txt", File.ReadAllText(c.folder_to_copy + watched + "/a.txt"));
+            Assert.Equal("a+b.txt", File.ReadAllText(c.folder_to_copy + watched + "/a+b.txt"));
             Assert.False(File.Exists(c.folder_to_copy + watched + "/b.tmp"));
             List<History> saved = historyDB.getHistories("where id_configuration = '" + c.id + "' order by id");
             Assert.Equal(new[] { "done", "no_valid" }, saved.Select(h => h.action));
@@ -116,6 +124,19 @@ namespace MAOtoCopy.Tests
             Assert.True(Helpers.waitFor(() => historyDB.getHistories(where).Count == 2));
             Assert.Equal(new[] { FileType.FILE, FileType.FOLDER }, historyDB.getHistories(where).Select(h => h.filetype));
             Assert.Equal(0, listHistory.getNbElements());
+        }
+
+        [Fact]
+        public void ListHistory_registers_lists_built_at_once_for_one_id()
+        {
+            for (int round = 0; round < 200; round++)
+            {
+                Configuration c = Helpers.configuration("", "");
+                Barrier barrier = new Barrier(4);
+                Task[] tasks = Enumerable.Range(0, 4).Select(i => Task.Factory.StartNew(() => { barrier.SignalAndWait(); new ListHistory(c); }, TaskCreationOptions.LongRunning)).ToArray();
+                Task.WaitAll(tasks);
+                Assert.NotNull(ListHistory.get(c.id).getList());
+            }
         }
 
         [Fact]

@@ -104,7 +104,7 @@ namespace BravaTec{
 				else
 				{
 					// we dont search on the same folder_to_save
-					if (_configuration.folder_to_save.Length > 3)
+					if (_configuration.folder_to_save.Length >= 3)
 					{
 						string folder_to_save;
 						// The first three characters in upper case, e.g. "d:\save" gives "D:\",
@@ -209,9 +209,9 @@ namespace BravaTec{
 				if(File.Exists(id))
 					File.Delete(id);
 				
-				// findPath returns a folder path, not the marker file path.
+				// findPath returns the folder of a marker on another drive; the marker is in it.
 				id    =    findPath();
-				if (id != null) File.Delete(id);
+				if (id != null) File.Delete(id+@"\"+_configuration.id);
 
 		         result = true;
 				

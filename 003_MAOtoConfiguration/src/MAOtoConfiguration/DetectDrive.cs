@@ -84,12 +84,12 @@ namespace MAOtoConfiguration{
 			}
 		}
 		/// <summary>
-		/// Only detaches handlers and drops the references; the watchers are not stopped here.
+		/// Stops the watchers, detaches handlers and drops the references.
 		/// </summary>
 		public void Close()
 		{
-			if (eventWatcherUnPlug != null) eventWatcherUnPlug.EventArrived -= new EventArrivedEventHandler(this.DeviceUnplugEvent);
-			if (eventWatcherPlug != null) eventWatcherPlug.EventArrived -= new EventArrivedEventHandler(this.DevicePlugEvent);
+			if (eventWatcherUnPlug != null) { eventWatcherUnPlug.Stop(); eventWatcherUnPlug.EventArrived -= new EventArrivedEventHandler(this.DeviceUnplugEvent); }
+			if (eventWatcherPlug != null) { eventWatcherPlug.Stop(); eventWatcherPlug.EventArrived -= new EventArrivedEventHandler(this.DevicePlugEvent); }
 			eventWatcherPlug = null;
 			eventWatcherUnPlug = null;
 		}

@@ -72,7 +72,7 @@ namespace MAOtoConfiguration
 	
 	public class ConfigurationDB : MADatabase
 	{
-		private string  fileDatabaseHasChanged = "";
+		private string  fileDatabaseHasChanged = workDir + "configuration.changed";
 		
 		private SqliteDB sqliteDB;
 		
@@ -174,7 +174,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)+@"\MAO
 				sqliteDB.close();
 				// Writes the file that signals the database has changed; this happens even when
 				// the delete affected no row.
-				System.IO.File.CreateText(fileDatabaseHasChanged);
+				System.IO.File.CreateText(fileDatabaseHasChanged).Close();
 			}
 			catch (Exception ex)
 			{
@@ -250,7 +250,7 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)+@"\MAO
 	
 					}
 					sqliteDB.close();
-					File.CreateText(fileDatabaseHasChanged);
+					File.CreateText(fileDatabaseHasChanged).Close();
 					
 					
 			}
