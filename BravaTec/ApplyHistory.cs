@@ -69,33 +69,17 @@ namespace BravaTec
         /// </summary>
         public static bool exist(String id)
         {
-            bool locked = false;
-            Hashtable locker = ApplyHistory.applyHistory;
-            try
+            lock (ApplyHistory.applyHistory)
             {
-                System.Threading.Monitor.Enter(locker, ref locked);
                 return ApplyHistory.applyHistory.ContainsKey(id);
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 
         public static ApplyHistory get(String id)
         {
-            bool locked = false;
-            Hashtable locker = ApplyHistory.applyHistory;
-            try
+            lock (ApplyHistory.applyHistory)
             {
-                System.Threading.Monitor.Enter(locker, ref locked);
                 return ApplyHistory.applyHistory[id] as ApplyHistory;
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 
@@ -116,17 +100,9 @@ namespace BravaTec
 
         public bool isStarted()
         {
-            bool locked = false;
-            ApplyHistory locker = this;
-            try
+            lock (this)
             {
-                System.Threading.Monitor.Enter(locker, ref locked);
                 return this._isStarted;
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 
@@ -256,13 +232,10 @@ namespace BravaTec
 
         private void synchronizeFiles()
         {
-            bool m_lock = false;
-            ApplyHistory locker = this;
-            try
+            lock (this)
             {
                 // The monitor on this is held for the whole run, so isStarted() blocks until the
                 // run ends and two runs never overlap.
-                System.Threading.Monitor.Enter(locker, ref m_lock);
                 HistoryDB historyDB = new HistoryDB();
                 // Only rows not yet marked error, done or no_valid are read. Single quotes in the
                 // id are doubled to keep it inside the SQL literal. Newest first is required by
@@ -582,11 +555,6 @@ namespace BravaTec
                 }
 
                 closeSynchronizeFiles(); //fermeture de la lecture
-            }
-            finally
-            {
-                if (m_lock)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 

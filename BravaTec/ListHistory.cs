@@ -97,46 +97,25 @@ namespace BravaTec
 
         public int getNbElements()
         {
-            bool locked = false;
-            try
+            lock (this)
             {
-                System.Threading.Monitor.Enter(this, ref locked);
                 return (ListHistory.lists[this._configuration.id] as List<History>).Count;
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(this);
             }
         }
 
         public History getElementAt(int index)
         {
-            bool locked = false;
-            try
+            lock (this)
             {
-                System.Threading.Monitor.Enter(this, ref locked);
                 return (ListHistory.lists[this._configuration.id] as List<History>).ElementAt(index);
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(this);
             }
         }
 
         public void RemoveElementAt(int index)
         {
-            bool locked = false;
-            try
+            lock (this)
             {
-                System.Threading.Monitor.Enter(this, ref locked);
                 (ListHistory.lists[this._configuration.id] as List<History>).RemoveAt(index);
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(this);
             }
         }
 
@@ -145,33 +124,17 @@ namespace BravaTec
         /// </summary>
         public static ListHistory get(String id)
         {
-            bool locked = false;
-            Hashtable locker = ListHistory.listHistory;
-            try
+            lock (ListHistory.listHistory)
             {
-                System.Threading.Monitor.Enter(locker, ref locked);
                 return ListHistory.listHistory[id] as ListHistory;
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 
         public static bool exist(String id)
         {
-            bool locked = false;
-            Hashtable locker = ListHistory.listHistory;
-            try
+            lock (ListHistory.listHistory)
             {
-                System.Threading.Monitor.Enter(locker, ref locked);
                 return ListHistory.listHistory.ContainsKey(id);
-            }
-            finally
-            {
-                if (locked)
-                    System.Threading.Monitor.Exit(locker);
             }
         }
 
