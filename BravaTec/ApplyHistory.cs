@@ -351,7 +351,7 @@ namespace BravaTec
                     String path_normal_old_filename = regex_splash.Replace(this._configuration.folder_to_copy+"\\"+oldfilename, "\\");
 
                     int filetype = history.filetype;
-                    if(filetype == FileType.FILE_DIRECTORY && history.action.CompareTo("delete") == 0) {
+                    if(filetype == FileType.FILE_DIRECTORY && history.action.CompareTo(Action.DELETE) == 0) {
                         filetype = FileType.FILE;
                     }
 

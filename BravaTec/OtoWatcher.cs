@@ -89,12 +89,12 @@ namespace BravaTec
 
         private void OnDeleted(object sender, FileSystemEventArgs e)
         {
-            OnChangedAction("delete", sender, e);
+            OnChangedAction(Action.DELETE, sender, e);
         }
 
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
-            OnChangedAction("copy", sender, e);
+            OnChangedAction(Action.COPY, sender, e);
         }
 
         private void OnRenamed(object sender, RenamedEventArgs e)
@@ -103,7 +103,7 @@ namespace BravaTec
             HistoryDB historyDB = new HistoryDB();
 
             History history = new History();
-            history.action = "rename";
+            history.action = Action.RENAME;
             history.changetype = e.ChangeType.ToString();
             history.date = DateTime.Now;
             history.id_configuration = watcher.c.id;
