@@ -156,8 +156,7 @@ namespace BravaTec
         private string getNewFullPath(String file)
         {
             String drive = Path.GetPathRoot(file);
-            String f = file;
-            f = regex_drive.Replace(f, "");
+            String f = regex_drive.Replace(file, "");
             if(lastDirectories.ContainsKey(f))
                 f = (String)lastDirectories[f];
 

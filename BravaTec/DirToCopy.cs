@@ -269,8 +269,7 @@ namespace BravaTec{
 		{
 			string[] vars   =  System.Environment.GetCommandLineArgs();
 			string apppath  = vars[0];
-			string startPath;
-			startPath = ".";
+			string startPath = ".";
 			if (vars[0].Contains(@"\")) startPath = apppath.Substring(0, apppath.LastIndexOf('\\'));
 			
 			System.Environment.CurrentDirectory = startPath;

@@ -66,7 +66,7 @@ namespace BravaTec
             // Change events do not say whether the path is a file or a folder, so the type stays
             // undetermined here.
             history.filetype = FileType.FILE_DIRECTORY;
-            history.filename = e.FullPath.ToString();
+            history.filename = e.FullPath;
            
             ListHistory listHistory;
 
@@ -144,35 +144,34 @@ namespace BravaTec
 
         public void startConfiguration()
         {
-            OtoWatcher watcher = this;
             // Inactive configurations are neither watched nor registered.
             if (c.status != ActivateOption.ACTIVATE)
             {
                 return;
             }
 
-            watcher.Path = c.folder_to_save;
+            this.Path = c.folder_to_save;
 
-            watcher.Filter = "*.*";
+            this.Filter = "*.*";
             if (c.recursif == ActivateOption.ACTIVATE)
             {
-                watcher.IncludeSubdirectories = true;
+                this.IncludeSubdirectories = true;
             }
             else
             {
-                watcher.IncludeSubdirectories = false;
+                this.IncludeSubdirectories = false;
             }
 
-            watcher.id = c.id;
-            watcher.folder_to_copy = c.folder_to_copy;
+            this.id = c.id;
+            this.folder_to_copy = c.folder_to_copy;
                         
-            watcher.Changed += new FileSystemEventHandler(OnChanged);
-            watcher.Created += new FileSystemEventHandler(OnChanged);
-            watcher.Deleted += new FileSystemEventHandler(OnDeleted);
-            watcher.Renamed += new RenamedEventHandler(OnRenamed);
-            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
+            this.Changed += new FileSystemEventHandler(OnChanged);
+            this.Created += new FileSystemEventHandler(OnChanged);
+            this.Deleted += new FileSystemEventHandler(OnDeleted);
+            this.Renamed += new RenamedEventHandler(OnRenamed);
+            this.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.CreationTime;
 
-            watcher.Error += new ErrorEventHandler(OnError);
+            this.Error += new ErrorEventHandler(OnError);
 
             // A watcher already registered for this id is stopped and removed first, or Add would
             // throw on the duplicate key.
@@ -181,9 +180,9 @@ namespace BravaTec
                 ((OtoWatcher)OtoWatcher.watchers[c.id]).stopConfiguration();
             }
 
-            OtoWatcher.watchers.Add(c.id, watcher);
+            OtoWatcher.watchers.Add(c.id, this);
             // Raising starts only after all handlers and filters are set.
-            watcher.EnableRaisingEvents = true;
+            this.EnableRaisingEvents = true;
 
 
             //Starting History Lists.
@@ -197,7 +196,7 @@ namespace BravaTec
 
             InfoWatcher eventargs = new InfoWatcher();
             eventargs.type = Messagetype.START_WATCHER;
-            eventargs.message = Properties.Resources.start_watcher.Replace("%1", watcher.c.folder_to_save);
+            eventargs.message = Properties.Resources.start_watcher.Replace("%1", this.c.folder_to_save);
             OnInfoHandler(eventargs);
         }
 

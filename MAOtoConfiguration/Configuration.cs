@@ -218,8 +218,8 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)+@"\MAO
 					                                                      "','"+SqliteDB.formatData(configuration.extensions_to_ignore)+
 					                                                      "','"+SqliteDB.formatData(configuration.volume_name)+
 				                                                      	  "','"+SqliteDB.formatData(configuration.max_size.ToString())+
-					                                                      "',"+Convert.ToInt32(configuration.status)+
-				                                                        "," + Convert.ToInt32(configuration.recursif) +")", 1);
+					                                                      "',"+configuration.status+
+				                                                        "," + configuration.recursif +")", 1);
 						System.Diagnostics.Debug.WriteLine("INSERTED:"+result);
 					}
 					else
@@ -234,8 +234,8 @@ Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)+@"\MAO
 					                           "',extensions_to_ignore = '"+ SqliteDB.formatData(configuration.extensions_to_ignore)+
 						                          "',volume_name = '" + SqliteDB.formatData(configuration.volume_name)+
 				                                  "',max_size = '"+ SqliteDB.formatData(configuration.max_size.ToString()) +
-					                          	  "',status = "+ Convert.ToInt32(configuration.status)+
-				                                  ",recursif = " + Convert.ToInt32(configuration.recursif) +
+					                          	  "',status = "+ configuration.status+
+				                                  ",recursif = " + configuration.recursif +
 						                          " where id = '" + SqliteDB.formatData(configuration.id)+
 						                          "'", 1);
 						 System.Diagnostics.Debug.WriteLine("UPDATED:"+result);
