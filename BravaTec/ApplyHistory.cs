@@ -29,7 +29,7 @@ namespace BravaTec
         private Hashtable lastDirectories;
 
         private Regex regex_drive = new Regex("^.+:");
-        private Regex regex_splash = new Regex(@"\\+");
+        private Regex regex_slash = new Regex(@"\\+");
 
         public static int call = 0;
 
@@ -122,7 +122,7 @@ namespace BravaTec
             this._isStarted = isSuspend;
         }
 
-        private void Start0()
+        private void startSynchronizeFiles()
         {
             _shutdownEvent.Reset();
             _pauseEvent.Set();
@@ -135,7 +135,7 @@ namespace BravaTec
             // Marked started before the worker thread exists, so connect_volume does not launch a
             // second one meanwhile.
             _isStarted = true;
-            Thread t = new Thread(Start0);
+            Thread t = new Thread(startSynchronizeFiles);
             t.Name = "    ApplyHistory(m)" + call; t.Start();
         }
 
@@ -172,10 +172,10 @@ namespace BravaTec
         private void connect_volume(object sender, ElapsedEventArgs e)
         {
             DirToCopy dirToCopy = new DirToCopy(this._configuration);
-            string m = dirToCopy.findPath();
+            string path = dirToCopy.findPath();
             // Restarts only when no run is active. The timer is removed first so the restart fires
             // once.
-            if (m != null && ! _isStarted)
+            if (path != null && ! _isStarted)
             {
                 close_try_connect_volume();
                 InfoWatcher eventargs = new InfoWatcher();
@@ -210,7 +210,7 @@ namespace BravaTec
             this.timer.Enabled = true;
         }
 
-        private void resetIsStarted(object sender, ElapsedEventArgs e)
+        private void resumeAfterSuspend(object sender, ElapsedEventArgs e)
         {
             Resume();
         }
@@ -223,7 +223,7 @@ namespace BravaTec
             //sleep mode 10
             System.Timers.Timer t2 = new System.Timers.Timer(10 * 1000);
             t2.AutoReset = false;
-            t2.Elapsed += new System.Timers.ElapsedEventHandler(resetIsStarted);
+            t2.Elapsed += new System.Timers.ElapsedEventHandler(resumeAfterSuspend);
             t2.Enabled = true;
             this.Pause();
         }
@@ -246,13 +246,13 @@ namespace BravaTec
                 statisticDB.updateField(this._configuration.id, "apply_history_to_copy", histories.Count);
 
                 DirToCopy dirToCopy = new DirToCopy(this._configuration);
-                string m = dirToCopy.findPath();
+                string path = dirToCopy.findPath();
          
 
                 // The volume is absent. The error is raised only on the first failure after being
                 // connected, and _isStarted is cleared so the timer in connect_volume can start a
                 // new run once the path reappears.
-                if(m == null)
+                if(path == null)
                 {
                     if(isConnected)
                     {
@@ -270,7 +270,7 @@ namespace BravaTec
                 {
                     isConnected = true;
                     // Later destination paths are built on the path actually found on the volume.
-                    _configuration.folder_to_copy = m;
+                    _configuration.folder_to_copy = path;
                 }
 
                 // First pass builds a map from each renamed folder's old path (drive stripped) to
@@ -312,18 +312,18 @@ namespace BravaTec
                 Hashtable actions = new Hashtable();
                 int nb_copy_error = 0;
 
-                // Sampling step for progress updates: c = round(count/50)+1, so the remaining
-                // count is written about 50 times per run. Example: 200 histories gives c = 5.
-                Decimal c = (Math.Round(histories.Count / ((Decimal) 50)) + 1);
-                // Offset within each sample window. Decimal Math.Round rounds halves to even, so c
-                // = 5 gives round(2.5)+1 = 3, and updates fire at n = 198, 193, and so on. When c
-                // = 1, n % 1 is always 0 and never equals cc, so no intermediate updates are
-                // written.
-                Decimal cc = (Math.Round(c/2)+1);
+                // Sampling step for progress updates: step = round(count/50)+1, so the remaining
+                // count is written about 50 times per run. Example: 200 histories gives step = 5.
+                Decimal step = (Math.Round(histories.Count / ((Decimal) 50)) + 1);
+                // Offset within each sample window. Decimal Math.Round rounds halves to even, so
+                // step = 5 gives round(2.5)+1 = 3, and updates fire at n = 198, 193, and so on.
+                // When step = 1, n % 1 is always 0 and never equals offset, so no intermediate
+                // updates are written.
+                Decimal offset = (Math.Round(step/2)+1);
                 int n = histories.Count;
                 foreach (History history in histories)
                 {
-                    if (n % c == cc)
+                    if (n % step == offset)
                     {
                         statisticDB.updateField(this._configuration.id, "apply_history_to_copy", n);
                     }
@@ -345,9 +345,9 @@ namespace BravaTec
                     String oldfilename = cleanDrive(history.oldfilename);
                     String fullFilename = getNewFullPath(history.filename);
 
-                    String path_filename = regex_splash.Replace(this._configuration.folder_to_copy+"\\"+getLast(filename), "\\");
-                    String path_oldfilename = regex_splash.Replace(this._configuration.folder_to_copy + "\\" + getLast(oldfilename), "\\");
-                    String path_normal_old_filename = regex_splash.Replace(this._configuration.folder_to_copy+"\\"+oldfilename, "\\");
+                    String path_filename = regex_slash.Replace(this._configuration.folder_to_copy+"\\"+getLast(filename), "\\");
+                    String path_oldfilename = regex_slash.Replace(this._configuration.folder_to_copy + "\\" + getLast(oldfilename), "\\");
+                    String path_normal_old_filename = regex_slash.Replace(this._configuration.folder_to_copy+"\\"+oldfilename, "\\");
 
                     int filetype = history.filetype;
                     if(filetype == FileType.FILE_DIRECTORY && history.action.CompareTo(Action.DELETE) == 0) {
