@@ -304,9 +304,9 @@ namespace BravaTec
 
                 Hashtable dones = new Hashtable();
 
-                int COPY = 0;
-                int DELETE = 0;
-                int RENAME = 0;
+                int nb_copy = 0;
+                int nb_delete = 0;
+                int nb_rename = 0;
                 int notValid = 0;
 
                 Hashtable actions = new Hashtable();
@@ -382,7 +382,7 @@ namespace BravaTec
                                     }
                                     else
                                     {
-                                        COPY++;
+                                        nb_copy++;
                                     }
                                 }
                             }
@@ -407,7 +407,7 @@ namespace BravaTec
                                     {
                                         Directory.Delete(path_filename, true);                                       
                                     }
-                                    DELETE--;
+                                    nb_delete++;
                                 }
                                 catch (UnauthorizedAccessException error)
                                 {
@@ -467,7 +467,7 @@ namespace BravaTec
                                          pathRenameError = path_oldfilename;
                                          File.Move(path_oldfilename, path_filename);
                                      }
-                                     RENAME++;
+                                     nb_rename++;
                                 }
                                 catch (UnauthorizedAccessException error)
                                 {
@@ -494,7 +494,7 @@ namespace BravaTec
 
                                     if(done)
                                     {
-                                        RENAME++;
+                                        nb_rename++;
                                     }
                                     else
                                     {
