@@ -278,19 +278,19 @@ namespace PelteVik
          /// Null deletes all entries. Returns true unless an exception is thrown, whether or not
          /// rows matched.
          /// </summary>
-         public Boolean deleteEvenlogs(String contraint)
+         public Boolean deleteEventlogs(String constraint)
         {
             Boolean ret = false;
-            if (contraint == null)
+            if (constraint == null)
             {
-                contraint = "";
+                constraint = "";
             }
 
             try
             {
                 sqliteDB.connect(databaseFile);
-                Debug.WriteLine(this.ToString()+":delete from eventlog " + contraint);
-                sqliteDB.delete("delete from eventlog " + contraint,1);
+                Debug.WriteLine(this.ToString()+":delete from eventlog " + constraint);
+                sqliteDB.delete("delete from eventlog " + constraint,1);
                 sqliteDB.close();
                 ret = true;
             }

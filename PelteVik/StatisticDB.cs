@@ -331,7 +331,7 @@ namespace PelteVik
                 // at 0 after each program start.
                 if (!_Fields2014Created.ContainsKey(id_configuration))
                 {
-                    deleteEvenlogs("where id_configuration = '" + SqliteDB.formatData(id_configuration) + "' and date = '2014-01-01 00:00:00'");
+                    deleteStatistics("where id_configuration = '" + SqliteDB.formatData(id_configuration) + "' and date = '2014-01-01 00:00:00'");
                     Statistic s = new Statistic();
                     // Marked before add runs, so a failed add is not retried in this process, and
                     // later updates then match no row.
@@ -365,19 +365,19 @@ namespace PelteVik
          /// The constraint is raw SQL appended to the delete. Null deletes every row. Returns true
          /// whenever execute does not throw, even if no row matched.
          /// </summary>
-         public Boolean deleteEvenlogs(String contraint)
+         public Boolean deleteStatistics(String constraint)
         {
             Boolean ret = false;
-            if (contraint == null)
+            if (constraint == null)
             {
-                contraint = "";
+                constraint = "";
             }
 
             try
             {
                 sqliteDB.connect(databaseFile);
 
-                sqliteDB.execute("delete from statistic " + contraint);
+                sqliteDB.execute("delete from statistic " + constraint);
                 sqliteDB.close();
                 ret = true;
             }

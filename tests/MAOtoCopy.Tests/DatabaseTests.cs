@@ -121,7 +121,7 @@ namespace MAOtoCopy.Tests
             Assert.Equal(2, read.Count);
             Assert.Equal("can't copy", read[0].error);
             Assert.Equal(2, db.selectCount(where));
-            Assert.True(db.deleteEvenlogs(where));
+            Assert.True(db.deleteEventlogs(where));
             Assert.Equal(0, db.selectCount(where));
         }
     }
