@@ -349,11 +349,6 @@ namespace BravaTec
                     String path_oldfilename = regex_slash.Replace(this._configuration.folder_to_copy + "\\" + getLast(oldfilename), "\\");
                     String path_normal_old_filename = regex_slash.Replace(this._configuration.folder_to_copy+"\\"+oldfilename, "\\");
 
-                    int filetype = history.filetype;
-                    if(filetype == FileType.FILE_DIRECTORY && history.action.CompareTo(Action.DELETE) == 0) {
-                        filetype = FileType.FILE;
-                    }
-
                     if(eligible.canBeApplyHistory(history))
                     {
                         bool done = true;

@@ -100,7 +100,6 @@ namespace BravaTec
         private void OnRenamed(object sender, RenamedEventArgs e)
         {
             OtoWatcher watcher = (OtoWatcher)sender;
-            HistoryDB historyDB = new HistoryDB();
 
             History history = new History();
             history.action = Action.RENAME;
