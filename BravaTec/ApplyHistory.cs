@@ -221,10 +221,10 @@ namespace BravaTec
         public void Suspend()
         {
             //sleep mode 10
-            System.Timers.Timer t2 = new System.Timers.Timer(10 * 1000);
-            t2.AutoReset = false;
-            t2.Elapsed += new System.Timers.ElapsedEventHandler(resumeAfterSuspend);
-            t2.Enabled = true;
+            System.Timers.Timer resumeTimer = new System.Timers.Timer(10 * 1000);
+            resumeTimer.AutoReset = false;
+            resumeTimer.Elapsed += new System.Timers.ElapsedEventHandler(resumeAfterSuspend);
+            resumeTimer.Enabled = true;
             this.Pause();
         }
         
@@ -256,11 +256,11 @@ namespace BravaTec
                 {
                     if(isConnected)
                     {
-                        InfoWatcher eventargs2 = new InfoWatcher();
-                        eventargs2.type = Messagetype.FOLDER_NOT_FOUND;
-                        eventargs2.action = "connect";
-                        eventargs2.message = Properties.Resources.folder_not_found.Replace("%1", _configuration.folder_to_copy).Replace("%2", _configuration.volume_name);
-                        OnInfoWatcher(eventargs2);
+                        InfoWatcher eventargs = new InfoWatcher();
+                        eventargs.type = Messagetype.FOLDER_NOT_FOUND;
+                        eventargs.action = "connect";
+                        eventargs.message = Properties.Resources.folder_not_found.Replace("%1", _configuration.folder_to_copy).Replace("%2", _configuration.volume_name);
+                        OnInfoWatcher(eventargs);
                     }
                     isConnected = false;
                     closeSynchronizeFiles(); //fermeture de la lecture
